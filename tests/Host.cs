@@ -17,7 +17,7 @@ namespace Ixledor.Analytics.Tests
 	class Host : IDisposable
 	{
 		static readonly string Bin = AppDomain.CurrentDomain.BaseDirectory;
-		static readonly string RunDir = Path.Combine(Path.GetTempPath(), "ixledor-tests-" + Process.GetCurrentProcess().Id);
+		static readonly string RunDir = Path.Combine(Bin, "machine");
 
 		public readonly string Dir = Path.Combine(RunDir, Guid.NewGuid().ToString("N"));
 		public readonly int Port;
@@ -27,15 +27,15 @@ namespace Ixledor.Analytics.Tests
 		static Host()
 		{
 			// Before the first registry access or Reporter: HKLM, and the install dir of
-			// in-process reporters, in this run's own folder.
+			// in-process reporters, in this run's own folder, emptied of the last run's.
+			if (Directory.Exists(RunDir))
+				Directory.Delete(RunDir, true);
 			Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(RunDir, "registry"));
 			Environment.SetEnvironmentVariable("ProgramFiles(x86)", Path.Combine(RunDir, "in-process"));
-			AppDomain.CurrentDomain.ProcessExit += delegate { Directory.Delete(RunDir, true); };
 		}
 
 		public Host()
 		{
-			Directory.CreateDirectory(Dir);
 			TcpListener free = new TcpListener(IPAddress.Loopback, 0);
 			free.Start();
 			Port = ((IPEndPoint)free.LocalEndpoint).Port;
@@ -63,13 +63,6 @@ namespace Ixledor.Analytics.Tests
 			};
 			collector.BeginOutputReadLine();
 			Poll(() => listening);
-		}
-
-		public void StopCollector()
-		{
-			collector.Kill();
-			collector.WaitForExit();
-			collector = null;
 		}
 
 		/// <summary>
@@ -120,7 +113,10 @@ namespace Ixledor.Analytics.Tests
 		public void Dispose()
 		{
 			if (collector != null)
-				StopCollector();
+			{
+				collector.Kill();
+				collector.WaitForExit();
+			}
 		}
 	}
 }
