@@ -66,19 +66,27 @@ namespace Ixledor.Analytics.Tests
 		}
 
 		/// <summary>
+		/// Starts the program with these arguments.
+		/// </summary>
+		public Process Launch(params string[] args)
+		{
+			return Start(Path.Combine(Bin, "Ixledor.Analytics.exe"), string.Join(" ", args));
+		}
+
+		/// <summary>
 		/// Runs the program with these arguments, waits for it to end and returns what it printed;
 		/// it ends well, whatever the arguments.
 		/// </summary>
 		public string Run(params string[] args)
 		{
-			Process program = Start(Path.Combine(Bin, "Ixledor.Analytics.exe"), string.Join(" ", args));
+			Process program = Launch(args);
 			string output = program.StandardOutput.ReadToEnd();
 			program.WaitForExit();
 			Assert.Equal(0, program.ExitCode);
 			return output;
 		}
 
-		public Process Start(string exe, string args)
+		Process Start(string exe, string args)
 		{
 			ProcessStartInfo psi = new ProcessStartInfo("mono", "\"" + exe + "\" " + args) {
 				UseShellExecute = false,
@@ -100,7 +108,7 @@ namespace Ixledor.Analytics.Tests
 				return Hits[n - 1].Split(new[] { ' ' }, 2);
 		}
 
-		public static void Poll(Func<bool> done)
+		static void Poll(Func<bool> done)
 		{
 			Stopwatch waited = Stopwatch.StartNew();
 			while (!done())

@@ -61,7 +61,7 @@ namespace Ixledor.Analytics.Tests
 			using (Host host = new Host())
 			{
 				host.StartCollector();
-				var daemon = host.Start(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Ixledor.Analytics.exe"), "daemon event S F A");
+				var daemon = host.Launch("daemon", "event", "S", "F", "A");
 				daemon.WaitForExit();
 				Assert.Empty(host.Hits);
 
