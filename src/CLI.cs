@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.Reflection;
+using System.Text.RegularExpressions;
 
 namespace Ixledor.Analytics
 {
@@ -19,7 +20,9 @@ namespace Ixledor.Analytics
 					// spawn ourselves as a new process
 					var psi = new ProcessStartInfo() {
 						FileName = Assembly.GetExecutingAssembly().Location,
-						Arguments = string.Join(" ", args, 1, args.Length - 1),
+						// Each argument is quoted, with its quotes and the backslashes before them escaped,
+						// so that one with spaces reaches the child whole.
+						Arguments = string.Join(" ", Array.ConvertAll(args, a => "\"" + Regex.Replace(Regex.Replace(a, @"(\\*)""", @"$1$1\"""), @"(\\+)$", "$1$1") + "\""), 1, args.Length - 1),
 						CreateNoWindow = true,
 						UseShellExecute = false,
 			    };

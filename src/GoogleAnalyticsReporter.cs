@@ -234,10 +234,6 @@ namespace Ixledor.Analytics
             {
                 utmp = "";
             }
-            else
-            {
-                utmp = HttpUtility.UrlDecode(utmp);
-            }
 
             const string utmwv = Version;
             string utmac = (string)requestObjects["utmac"];
@@ -303,20 +299,12 @@ namespace Ixledor.Analytics
             {
                 utmp = "";
             }
-            else
-            {
-                utmp = HttpUtility.UrlDecode(utmp);
-            }
 
             string utme = (string)requestObjects["utme"];
 
             if (IsEmpty(utme))
             {
                 utme = "";
-            }
-            else
-            {
-                utme = HttpUtility.UrlDecode(utme);
             }
 
             const string utmwv = Version;

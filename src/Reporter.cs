@@ -125,6 +125,8 @@ namespace Ixledor.Analytics {
             // 32 bytes give 64 hex digits; only the first 32 are kept.
             analyticsString = BitConverter.ToString(hash).Replace("-", "").Substring(0, 32);
 			}
+			moc.Dispose();
+			mos.Dispose();
 
 			return analyticsString.Trim();
 		}
@@ -163,6 +165,7 @@ namespace Ixledor.Analytics {
 				// The key's default value holds the install path; an empty value falls through to
 				// the Program Files default.
 				path = (string)key.GetValue("");
+				key.Close();
 			}
 
 			// use default installation path
@@ -252,9 +255,8 @@ namespace Ixledor.Analytics {
 				XmlSerializer deserializer = new XmlSerializer(typeof(List<ReportElement>));
 				// A missing or unreadable file leaves an empty queue instead of failing
 				// construction.
-				TextReader textReader = new StreamReader(xmlFile);
-				reportQueue = (List<ReportElement>)deserializer.Deserialize(textReader);
-				textReader.Close();
+				using (TextReader textReader = new StreamReader(xmlFile))
+					reportQueue = (List<ReportElement>)deserializer.Deserialize(textReader);
 			} catch (Exception) {
 				reportQueue = new List<ReportElement>();
 			}

@@ -61,11 +61,12 @@ namespace Ixledor.Analytics.Tests
 			using (Host host = new Host())
 			{
 				host.StartCollector();
-				var daemon = host.Launch("daemon", "event", "S", "F", "A");
+				// An action of two words reaches the child whole.
+				var daemon = host.Launch("daemon", "event", "S", "F", "\"A B\"");
 				daemon.WaitForExit();
 				Assert.Empty(host.Hits);
 
-				Assert.Contains("&utme=5(S*F*A)&", host.Hit(1)[0]);
+				Assert.Contains("&utme=5(S*F*A+B)&", host.Hit(1)[0]);
 			}
 		}
 

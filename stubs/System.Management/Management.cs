@@ -36,7 +36,7 @@ namespace System.Management
 		}
 	}
 
-	public class ManagementObjectCollection : IEnumerable
+	public class ManagementObjectCollection : IEnumerable, IDisposable
 	{
 		private readonly List<ManagementObject> rows;
 
@@ -49,9 +49,14 @@ namespace System.Management
 		{
 			return rows.GetEnumerator();
 		}
+
+		// Holds no native resources here.
+		public void Dispose()
+		{
+		}
 	}
 
-	public class ManagementObjectSearcher
+	public class ManagementObjectSearcher : IDisposable
 	{
 		private readonly ObjectQuery query;
 
@@ -72,6 +77,11 @@ namespace System.Management
 					rows.Add(new ManagementObject(new Dictionary<string, object> { { "UUID", uuid } }));
 			}
 			return new ManagementObjectCollection(rows);
+		}
+
+		// Holds no native resources here.
+		public void Dispose()
+		{
 		}
 
 		private static string ReadFirst(params string[] paths)
