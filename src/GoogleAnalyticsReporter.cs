@@ -238,12 +238,10 @@ namespace Ixledor.Analytics
             const string utmwv = Version;
             string utmac = (string)requestObjects["utmac"];
 
-			string utmhid = uuid;
 			// GetHashCode of a string is not guaranteed to be stable across runtimes, so the
 			// visitor number may change after a framework upgrade. Math.Abs throws
 			// OverflowException for int.MinValue.
-			int id = Math.Abs(utmhid.GetHashCode());
-			string utmhid2 = id.ToString();
+			string visitorNumber = Math.Abs(uuid.GetHashCode()).ToString();
             string source = Ixledor.Registry.Helpers.ReadString(Microsoft.Win32.Registry.LocalMachine, "SOFTWARE\\Ixledor", "Source");
             if (String.IsNullOrEmpty(source))
             {
@@ -252,7 +250,7 @@ namespace Ixledor.Analytics
 
 			// The fixed 999 fields fill the cookie's other slots; only the hashed visitor number
 			// varies.
-			string utms1 = "__utma%3D999." + utmhid2 + ".999.999.999.1%3B";
+			string utms1 = "__utma%3D999." + visitorNumber + ".999.999.999.1%3B";
             string utms2 = "%2B__utmz%3D999.999.999.999.utmcsr%3D" + source + "%7Cutmccn%3D(referral)%7Cutmcmd%3Dreferral%7Cutmcct%3D" + HttpUtility.UrlEncode(utmp) + "%3B";
 
             // Construct the gif hit url.
@@ -310,17 +308,15 @@ namespace Ixledor.Analytics
             const string utmwv = Version;
             string utmac = (string)requestObjects["utmac"];
 
-			string utmhid = uuid;
 			// Same visitor number as in page views, so events and views join to one visitor.
-			int id = Math.Abs(utmhid.GetHashCode());
-			string utmhid2 = id.ToString();
+			string visitorNumber = Math.Abs(uuid.GetHashCode()).ToString();
             string source = Ixledor.Registry.Helpers.ReadString(Microsoft.Win32.Registry.LocalMachine, "SOFTWARE\\Ixledor", "Source");
             if (String.IsNullOrEmpty(source))
             {
                 source = "ixledor";
             }
 
-			string utms1 = "__utma%3D999." + utmhid2 + ".999.999.999.1%3B";
+			string utms1 = "__utma%3D999." + visitorNumber + ".999.999.999.1%3B";
             string utms2 = "%2B__utmz%3D999.999.999.999.utmcsr%3D" + source + "%7Cutmccn%3D(referral)%7Cutmcmd%3Dreferral%7Cutmcct%3D" + HttpUtility.UrlEncode(utmp) + "%3B";
 
             // Construct the gif hit url.
