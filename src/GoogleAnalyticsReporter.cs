@@ -235,7 +235,6 @@ namespace Ixledor.Analytics
                 utmp = "";
             }
 
-            const string utmwv = Version;
             string utmac = (string)requestObjects["utmac"];
 
 			// GetHashCode of a string is not guaranteed to be stable across runtimes, so the
@@ -256,7 +255,7 @@ namespace Ixledor.Analytics
             // Construct the gif hit url.
 			string utmGifLocation = "http://www.google-analytics.com/__utm.gif";
 			string utmUrl = utmGifLocation + "?" +
-                            "utmwv=" + utmwv +
+                            "utmwv=" + Version +
                             "&utmn=" + GetRandomNumber() +
                             "&utmhn=" + HttpUtility.UrlEncode(host) +
                             "&utmp=" + HttpUtility.UrlEncode(utmp) +
@@ -305,7 +304,6 @@ namespace Ixledor.Analytics
                 utme = "";
             }
 
-            const string utmwv = Version;
             string utmac = (string)requestObjects["utmac"];
 
 			// Same visitor number as in page views, so events and views join to one visitor.
@@ -322,7 +320,7 @@ namespace Ixledor.Analytics
             // Construct the gif hit url.
 			string utmGifLocation = "http://www.google-analytics.com/__utm.gif";
 			string utmUrl = utmGifLocation + "?" +
-                            "utmwv=" + utmwv +
+                            "utmwv=" + Version +
                             "&utmn=" + GetRandomNumber() +
                             "&utmhn=" + HttpUtility.UrlEncode(host) +
                             "&utmt=event" +
